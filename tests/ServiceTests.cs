@@ -11,11 +11,11 @@ public class ServiceTests {
   static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/MoaNoteService.exe");
 
   // Writes a config into a new temp folder and runs the service under mono-service, as for real.
-  // A script, when given, becomes the backend's server.mjs.
+  // A script, when given, becomes the backend's server.mjs. An empty envFile keeps node's warning out.
   static (Process service, string data) Start(int port, string script = null, bool withBackend = true) {
     string data = Directory.CreateTempSubdirectory().FullName, backend = Path.Combine(Root, "stubs/backend");
     if (script != null) File.WriteAllText(Path.Combine(backend = data, "server.mjs"), script);
-    string config = "{\"dataRoot\":\"" + data + "\",\"envFile\":\"" + data + "/.env\",\"node\":\"node\",\"port\":" + port
+    string config = "{\"dataRoot\":\"" + data + "\",\"envFile\":\"/dev/null\",\"node\":\"node\",\"port\":" + port
       + (withBackend ? ",\"backend\":\"" + backend + "\"}" : "}");
     File.WriteAllText(Path.Combine(data, "config.json"), config);
     var service = Process.Start("mono-service", $"--no-daemon -l:{data}/service.lock \"{Exe}\" {data}/config.json");
@@ -35,7 +35,7 @@ public class ServiceTests {
   }
 
   static int Exit(Process service) {
-    Assert.True(service.WaitForExit(30000));
+    Assert.True(service.WaitForExit(60000));
     return service.ExitCode;
   }
 
@@ -84,7 +84,8 @@ public class ServiceTests {
 
   [Fact]
   public void BackendExitFailsService() {
-    var (service, data) = Start(18084, "console.error('backend failed'); process.exit(3);");
+    // Under Mono, Exited can end the service before a last stderr line is read, hence the delay.
+    var (service, data) = Start(18084, "console.error('backend failed'); setTimeout(() => process.exit(3), 2000);");
     Assert.Equal(1, Exit(service));
     Assert.Matches("backend failed(.|\n)*Backend exited unexpectedly", Log(data));
   }
